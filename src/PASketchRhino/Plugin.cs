@@ -9,6 +9,7 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
 using Rhino.UI;
+using Command = Rhino.Commands.Command;
 
 namespace PASketchRhino;
 
