@@ -124,7 +124,8 @@ namespace RhinoStandIn
     /// <summary>The one handler: keeps what it is set and created with; the platform does the rest.</summary>
     public class Handler : DispatchProxy
     {
-        readonly Dictionary<string, object?> values = [];
+        /// <summary>A new control is enabled and visible, as on every platform.</summary>
+        readonly Dictionary<string, object?> values = new() { ["Enabled"] = true, ["Visible"] = true };
         internal Timer? Timer;
         internal Widget Widget => (Widget)values["Widget"]!;
 
