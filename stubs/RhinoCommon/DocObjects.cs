@@ -19,8 +19,7 @@ namespace Rhino.DocObjects.Tables
     public sealed class ObjectTable : IEnumerable<RhinoObject>
     {
         readonly List<RhinoObject> objects = [];
-        internal ObjectTable(RhinoDoc document) { Document = document; }
-        public RhinoDoc Document { get; }
+        internal ObjectTable() { }
 
         /// <summary>Adds a copy of the curve, as Rhino does.</summary>
         public Guid AddCurve(Curve curve) => Add(curve.Copy());
@@ -39,7 +38,7 @@ namespace Rhino.DocObjects.Tables
 
     public sealed class ViewTable
     {
-        public RhinoView ActiveView { get; set; } = new();
+        public RhinoView ActiveView { get; } = new();
         /// <summary>The stand-in has no display, so there is nothing to draw.</summary>
         public void Redraw() { }
     }

@@ -7,9 +7,9 @@ namespace Rhino.Geometry
 {
     public struct Point3d(double x, double y, double z)
     {
-        public double X { get; set; } = x;
-        public double Y { get; set; } = y;
-        public double Z { get; set; } = z;
+        public double X { get; } = x;
+        public double Y { get; } = y;
+        public double Z { get; } = z;
         public readonly double DistanceTo(Point3d other) => (this - other).Length;
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         internal static Point3d Lerp(Point3d a, Point3d b, double f) => new(a.X + (b.X - a.X) * f, a.Y + (b.Y - a.Y) * f, a.Z + (b.Z - a.Z) * f);
@@ -17,9 +17,9 @@ namespace Rhino.Geometry
 
     public struct Vector3d(double x, double y, double z)
     {
-        public double X { get; set; } = x;
-        public double Y { get; set; } = y;
-        public double Z { get; set; } = z;
+        public double X { get; } = x;
+        public double Y { get; } = y;
+        public double Z { get; } = z;
         public readonly double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         /// <summary>The dot product.</summary>
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
@@ -27,24 +27,24 @@ namespace Rhino.Geometry
 
     public struct Interval(double t0, double t1)
     {
-        public double T0 { get; set; } = t0;
-        public double T1 { get; set; } = t1;
+        public double T0 { get; } = t0;
+        public double T1 { get; } = t1;
         public readonly bool IncludesParameter(double t) => t >= Math.Min(T0, T1) && t <= Math.Max(T0, T1);
     }
 
     public struct BoundingBox(IEnumerable<Point3d> points)
     {
-        public Point3d Min { get; set; } = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
-        public Point3d Max { get; set; } = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
+        public Point3d Min { get; } = new(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
+        public Point3d Max { get; } = new(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
         public readonly Point3d Center => Point3d.Lerp(Min, Max, 0.5);
     }
 
     public struct Plane(Point3d origin, Vector3d xAxis, Vector3d yAxis)
     {
         public static Plane WorldXY => new(new Point3d(0, 0, 0), new Vector3d(1, 0, 0), new Vector3d(0, 1, 0));
-        public Point3d Origin { get; set; } = origin;
-        public Vector3d XAxis { get; set; } = xAxis;
-        public Vector3d YAxis { get; set; } = yAxis;
+        public Point3d Origin { get; } = origin;
+        public Vector3d XAxis { get; } = xAxis;
+        public Vector3d YAxis { get; } = yAxis;
         public readonly Point3d PointAt(double u, double v) => new(
             Origin.X + u * XAxis.X + v * YAxis.X, Origin.Y + u * XAxis.Y + v * YAxis.Y, Origin.Z + u * XAxis.Z + v * YAxis.Z);
         public readonly bool ClosestParameter(Point3d testPoint, out double s, out double t)
@@ -244,7 +244,6 @@ namespace Rhino.Geometry
             this.pointRegions = pointRegions;
         }
 
-        public int RegionCount => regions.Count;
         public int RegionPointIndex(int pointIndex) => pointRegions[pointIndex];
         public Curve[] RegionCurves(int regionIndex) => [.. regions[regionIndex].Select(i => (Curve)planarCurves[i].Copy())];
         public int BoundaryCount(int regionIndex) => regions[regionIndex].Length;

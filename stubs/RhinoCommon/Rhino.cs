@@ -38,11 +38,11 @@ public sealed class RhinoDoc
 {
     public static RhinoDoc? ActiveDoc { get; set; }
     public static RhinoDoc Create(string? modelTemplateFileName) => new();
-    RhinoDoc() { Objects = new ObjectTable(this); }
+    RhinoDoc() { }
     public string Name { get; } = "";
     public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
     public double ModelAbsoluteTolerance { get; set; } = 0.001;
     public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
-    public ObjectTable Objects { get; }
+    public ObjectTable Objects { get; } = new();
     public ViewTable Views { get; } = new();
 }
