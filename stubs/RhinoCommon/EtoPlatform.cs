@@ -26,7 +26,7 @@ namespace RhinoStandIn
             Add(typeof(Clipboard.IHandler), () => clipboard);
             foreach (Type type in new[] {
                 typeof(Application.IHandler), typeof(Form.IHandler), typeof(Label.IHandler), typeof(Button.IHandler),
-                typeof(ImageView.IHandler), typeof(Scrollable.IHandler), typeof(Panel.IHandler), typeof(TableLayout.IHandler),
+                typeof(ImageView.IHandler), typeof(Scrollable.IHandler), typeof(Panel.IHandler),
                 typeof(UITimer.IHandler), typeof(Font.IHandler), typeof(FontFamily.IHandler), typeof(Bitmap.IHandler),
                 typeof(MessageBox.IHandler) })
                 Add(type, () => Handler.Create(type));
