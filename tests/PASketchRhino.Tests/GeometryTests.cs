@@ -28,8 +28,9 @@ public sealed class GeometryTests : HostTest
 
         var (_, removed) = await Post("/v1/curves", new { delete = new[] { added[0], Guid.NewGuid().ToString() } });
         Assert.Equal($"[\"{added[0]}\"]", removed.GetProperty("deleted").GetRawText());
-        Assert.Equal(added[1], (await Scene()).GetProperty("curves")[0].GetProperty("id").GetString());
-        Assert.Equal(1, (await Scene()).GetProperty("curves").GetArrayLength());
+        curves = (await Scene()).GetProperty("curves");
+        Assert.Equal(1, curves.GetArrayLength());
+        Assert.Equal(added[1], curves[0].GetProperty("id").GetString());
     }
 
     [Fact]
