@@ -7,7 +7,7 @@ using System; using System.Collections.Generic; using System.Linq; using System.
     /// <summary>
     /// At most eight relays run at once; extra connections are closed at once instead of queued.
     /// </summary>
-    private async Task Run() { while(!lifetime.IsCancellationRequested) { TcpClient client; try { client=await listener.AcceptTcpClientAsync(lifetime.Token); } catch { break; } if(!slots.Wait(0)) { client.Dispose(); continue; } _=Forward(client); } }
+    private async Task Run() { while(!lifetime.IsCancellationRequested) { TcpClient client; try { client=await listener.AcceptTcpClientAsync(lifetime.Token); } catch(SocketException) when(!lifetime.IsCancellationRequested) { continue; } catch { break; } if(!slots.Wait(0)) { client.Dispose(); continue; } _=Forward(client); } }
     private async Task Forward(TcpClient client) {
         using(client) using(CancellationTokenSource deadline=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token)) using(TcpClient local=new TcpClient()) {
             // Each connection lives at most 60 seconds, with 5 seconds for the TLS handshake.

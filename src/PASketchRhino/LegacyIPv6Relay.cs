@@ -67,6 +67,8 @@ public sealed class LegacyIPv6Relay : IDisposable
         {
             TcpClient client;
             try { client = await listener.AcceptTcpClientAsync(lifetime.Token); }
+            // A failed accept, such as a client that aborts first, loses only that client.
+            catch (SocketException) when (!lifetime.IsCancellationRequested) { continue; }
             catch { break; }
             IPAddress? peer = (client.Client.RemoteEndPoint as IPEndPoint)?.Address;
             bool loopback = peer is not null && IPAddress.IsLoopback(peer);
