@@ -1,15 +1,7 @@
 using System;
-using System.Drawing;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Eto.Drawing;
-using Eto.Forms;
-using EtoApplication = Eto.Forms.Application;
 using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
-using Rhino.UI;
-using Command = Rhino.Commands.Command;
 
 namespace PASketchRhino;
 
