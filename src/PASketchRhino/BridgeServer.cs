@@ -33,7 +33,7 @@ public sealed class PairAttemptLimiter {
 public static class BridgeServer {
  public static readonly BridgeEngine Engine = new();
  static readonly object gate=new();
- static readonly SecureInvitation invitation=new(null);
+ static readonly SecureInvitation invitation=new();
  public static string SecureStatus{get;private set;}="";
  static HttpListener? listener,secureListener,ipv6Listener;
  static LegacyIPv6Relay? legacyIPv6;
@@ -91,8 +91,8 @@ public static class BridgeServer {
      StartSecure();
      registry!.EnableSecure();
      // A bare host name gets ".local" appended so the tablet can resolve it by multicast DNS.
-     var short_host=Dns.GetHostName();if(!short_host.EndsWith(".local",StringComparison.OrdinalIgnoreCase))short_host+=".local";
-     var url=$"https://{short_host}:1996";
+     var host=Dns.GetHostName();if(!host.EndsWith(".local",StringComparison.OrdinalIgnoreCase))host+=".local";
+     var url=$"https://{host}:1996";
      return invitation.Open(identity!,url,Environment.MachineName);
     }
    }
@@ -109,9 +109,9 @@ public static class BridgeServer {
    // of 600 seconds reported to the client.
    pairCode=RandomNumberGenerator.GetInt32(100000,1000000).ToString();
    expires=DateTime.UtcNow.AddMinutes(10);
-    var short_host=Dns.GetHostName();if(!short_host.EndsWith(".local",StringComparison.OrdinalIgnoreCase))short_host+=".local";
+    var host=Dns.GetHostName();if(!host.EndsWith(".local",StringComparison.OrdinalIgnoreCase))host+=".local";
     // A new code resets every peer's attempt window, so earlier failures do not count against it.
-    var url=$"http://{short_host}:1998";attempts.Clear();return new{serverURL=url,code=pairCode,expiresIn=600};
+    var url=$"http://{host}:1998";attempts.Clear();return new{serverURL=url,code=pairCode,expiresIn=600};
   }
  }
  /// <summary>
